@@ -158,7 +158,6 @@ using System.Threading;
                 {
                     client.finishState = 1;
                     onConnected(client);
-                    client.EndConnect(Result);
                     client.Close();
                 }
             Thread.CurrentThread.Abort();
@@ -315,10 +314,9 @@ using System.Threading;
         {
             clientSocket client = (clientSocket)ias.AsyncState;
             // CheckTime already gave up on this connect once it set finishState to 1, so a late
-            // completion is ended and closed here instead of being reported a second time.
+            // completion is only closed here instead of being reported a second time.
             if (client.finishState == 1)
             {
-                client.EndConnect(ias);
                 client.Close();
                 return;
             }
@@ -385,14 +383,15 @@ using System.Threading;
         {
             StateObject state = (StateObject)ar.AsyncState;
             //================================
-            NetworkStream stream = GetStream() ;
             
                 if (state.workSocket == null || !state.workSocket.Connected)  
                 {
-                    stream.EndRead(ar);
+                    // The read was ended by closing the stream, which also disposed it.
+                    return;
                 }
                 else
                 {
+                    NetworkStream stream = GetStream() ;
                     try
                     {
                         int cntBytesRead = stream.EndRead(ar);
@@ -426,6 +425,13 @@ using System.Threading;
         /// </summary>
         public void DisConnect()
         {
+            // Clearing workSocket first makes the pending read_callback that closing the stream
+            // completes take the branch that only ends the read and does not re-arm it.
+            if (StateObj != null)
+            {
+                StateObj.workSocket = null;
+                StateObj = null;
+            }
             // The stream is closed and cleared before the client is closed, so a later SendMessage
             // on this instance finds NetStream null.
             if (NetStream!=null)
@@ -437,13 +443,6 @@ using System.Threading;
 
             Close();
             Dispose(true);
-            // Clearing workSocket makes a still-pending read_callback take the branch that only
-            // ends the read and does not re-arm it.
-            if (StateObj != null)
-            {
-                StateObj.workSocket = null;
-                StateObj = null;
-            }
         }
 
         private int SendDate(byte[] date)

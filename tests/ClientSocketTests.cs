@@ -1,14 +1,40 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
 
-    // One class, so the tests that share the static ConnectTimeOut never run side by side.
     public class ClientSocketTests
     {
+        // The test host lives on when a thread-pool thread throws, and a game does not, so the tests
+        // that a fault could end that way run in a child process: this assembly, started with mono.
+        static bool InChild;
+
+        static void Main(string[] args)
+        {
+            InChild = true;
+            typeof(ClientSocketTests).GetMethod(args[0]).Invoke(new ClientSocketTests(), null);
+        }
+
+        static void AsAGame(string test, Action job)
+        {
+            if (InChild)
+            {
+                job();
+                return;
+            }
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(ClientSocketTests).Assembly.CodeBase).LocalPath + "\" " + test);
+            start.UseShellExecute = false;
+            start.RedirectStandardError = true;
+            Process child = Process.Start(start);
+            string error = child.StandardError.ReadToEnd();
+            child.WaitForExit();
+            Assert.True(child.ExitCode == 0, error);
+        }
+
         static void WaitFor(Func<bool> done)
         {
             for (int i = 0; i < 500 && !done(); i++)
@@ -201,6 +227,113 @@ using Xunit;
             sock.CheckSockState();
             Assert.Equal(new[] { "error", "close" }, events);
             listener.Stop();
+        }
+
+        [Fact]
+        public void DisConnectOnALiveLinkEndsIt()
+        {
+            AsAGame(nameof(DisConnectOnALiveLinkEndsIt), () =>
+            {
+                TcpListener listener = Listen();
+                clientSocket sock;
+                using (TcpClient server = Connect(listener, out sock))
+                {
+                    List<string> events = Record(sock);
+                    sock.CheckSockState();
+                    sock.DisConnect();
+                    Assert.False(sock.Connected);
+                    Thread.Sleep(100);
+                    sock.CheckSockState();
+                    sock.CheckSockState();
+                    Assert.Equal(new[] { "close" }, events);
+                    sock.SendMessage(Message("after"));
+                    Assert.Equal(0, server.GetStream().Read(new byte[16], 0, 16));
+                }
+                listener.Stop();
+            });
+        }
+
+        // Starts the heartbeat on a live link; returns the number of HeartEvent ticks so far.
+        static Func<int> StartHeart(clientSocket sock, int normal, int pay, int type, List<string> logs)
+        {
+            int ticks = 0;
+            sock.DataArrivaled2 += (s, log) => { lock (logs) logs.Add(log); };
+            sock.HeartEvent += () => Interlocked.Increment(ref ticks);
+            sock.SetHeartTimeOver(normal, pay);
+            sock.OnHeart(20);
+            sock.GameHeart(type);
+            return () => ticks;
+        }
+
+        [Fact]
+        public void HeartbeatTimeoutDropsTheLink()
+        {
+            AsAGame(nameof(HeartbeatTimeoutDropsTheLink), () =>
+            {
+                TcpListener listener = Listen();
+                clientSocket sock;
+                using (TcpClient server = Connect(listener, out sock))
+                {
+                    List<string> logs = new List<string>();
+                    Func<int> ticks = StartHeart(sock, 200, 5000, 1, logs);
+                    WaitFor(() => !sock.Connected);
+                    Assert.False(sock.Connected);
+                    Assert.Contains(logs, log => log.StartsWith("begin close socket"));
+                    int seen = ticks();
+                    Assert.True(seen > 0);
+                    Thread.Sleep(100);
+                    Assert.Equal(seen, ticks());
+                }
+                listener.Stop();
+            });
+        }
+
+        [Fact]
+        public void PayLimitKeepsTheLinkUntilExitAPP()
+        {
+            AsAGame(nameof(PayLimitKeepsTheLinkUntilExitAPP), () =>
+            {
+                TcpListener listener = Listen();
+                clientSocket sock;
+                using (TcpClient server = Connect(listener, out sock))
+                {
+                    Func<int> ticks = StartHeart(sock, 100, 5000, 2, new List<string>());
+                    Thread.Sleep(400);
+                    Assert.True(sock.Connected);
+                    sock.ExitAPP();
+                    Thread.Sleep(100);
+                    int seen = ticks();
+                    Thread.Sleep(100);
+                    Assert.Equal(seen, ticks());
+                    sock.DisConnect();
+                }
+                listener.Stop();
+            });
+        }
+
+        [Fact]
+        public void ConnectTimeoutReportsFalseOnce()
+        {
+            AsAGame(nameof(ConnectTimeoutReportsFalseOnce), () =>
+            {
+                TcpListener listener = Listen(1);
+                List<TcpClient> queued = new List<TcpClient>();
+                for (int i = 0; i < 3; i++)
+                {
+                    TcpClient waiting = new TcpClient();
+                    waiting.BeginConnect(IPAddress.Loopback, Port(listener), null, null);
+                    queued.Add(waiting);
+                }
+                clientSocket sock = new clientSocket("127.0.0.1", Port(listener), 0);
+                List<string> events = Record(sock);
+                clientSocket.ConnectTimeOut = 200;
+                sock.SockAsyncConnect();
+                WaitFor(() => events.Count > 0);
+                listener.Stop();
+                queued.ForEach(waiting => waiting.Close());
+                Thread.Sleep(1500);
+                Assert.Equal(new[] { "finish False" }, events);
+            });
         }
 
         [Fact]
