@@ -85,12 +85,19 @@ using Xunit;
             return msg;
         }
 
-        // Connects synchronously to a new listener; returns the server's end of the link.
-        static TcpClient Connect(TcpListener listener, out clientSocket sock)
+        // Runs job on a link that SockConnect made to a new listener. The server's end closes after
+        // it, which ends the link if job did not.
+        static void OnALink(Action<clientSocket, TcpClient> job)
         {
-            sock = new clientSocket("127.0.0.1", Port(listener), 0);
+            TcpListener listener = Listen();
+            clientSocket sock = new clientSocket("127.0.0.1", Port(listener), 0);
             sock.SockConnect();
-            return listener.AcceptTcpClient();
+            using (TcpClient server = listener.AcceptTcpClient())
+            {
+                job(sock, server);
+            }
+            WaitFor(() => !sock.Connected);
+            listener.Stop();
         }
 
         static List<string> Record(clientSocket sock)
@@ -105,9 +112,7 @@ using Xunit;
         [Fact]
         public void SyncConnectReadsWhatTheServerWrites()
         {
-            TcpListener listener = Listen();
-            clientSocket sock;
-            using (TcpClient server = Connect(listener, out sock))
+            OnALink((sock, server) =>
             {
                 Assert.True(sock.Connected);
                 byte[] frame = Frame(7, "hello");
@@ -115,9 +120,7 @@ using Xunit;
                 MessageDate msg = Decode(sock);
                 Assert.Equal(7, msg.MessageOrder);
                 Assert.Equal("hello", Encoding.UTF8.GetString(msg.MessageValue));
-            }
-            WaitFor(() => !sock.Connected);
-            listener.Stop();
+            });
 
             clientSocket refused = new clientSocket("localhost", ClosedPort(), 0);
             List<string> events = Record(refused);
@@ -151,9 +154,7 @@ using Xunit;
         [Fact]
         public void SendStampsOrdersAndEncrypts()
         {
-            TcpListener listener = Listen();
-            clientSocket sock;
-            using (TcpClient server = Connect(listener, out sock))
+            OnALink((sock, server) =>
             {
                 List<string> events = Record(sock);
                 sock.SendMessage(Message(new string('x', 1025)));
@@ -179,17 +180,13 @@ using Xunit;
                 }
                 Thread.Sleep(100);
                 Assert.False(stream.DataAvailable);
-            }
-            WaitFor(() => !sock.Connected);
-            listener.Stop();
+            });
         }
 
         [Fact]
         public void PreDecodeWaitsForWholeMessages()
         {
-            TcpListener listener = Listen();
-            clientSocket sock;
-            using (TcpClient server = Connect(listener, out sock))
+            OnALink((sock, server) =>
             {
                 NetworkStream stream = server.GetStream();
                 byte[] frame = Frame(1, "split message");
@@ -209,48 +206,39 @@ using Xunit;
                 Assert.Equal(2, Decode(sock).MessageOrder);
                 Assert.Equal(3, sock.pre_Decode().MessageOrder);
                 Assert.Null(sock.pre_Decode());
-            }
-            WaitFor(() => !sock.Connected);
-            listener.Stop();
+            });
         }
 
         [Fact]
         public void CheckSockStateReportsAPeerCloseOnce()
         {
-            TcpListener listener = Listen();
-            clientSocket sock;
-            TcpClient server = Connect(listener, out sock);
-            List<string> events = Record(sock);
-            sock.CheckSockState();
-            server.Close();
-            WaitFor(() => { sock.CheckSockState(); return events.Contains("close"); });
-            sock.CheckSockState();
-            Assert.Equal(new[] { "error", "close" }, events);
-            listener.Stop();
+            OnALink((sock, server) =>
+            {
+                List<string> events = Record(sock);
+                sock.CheckSockState();
+                server.Close();
+                WaitFor(() => { sock.CheckSockState(); return events.Contains("close"); });
+                sock.CheckSockState();
+                Assert.Equal(new[] { "error", "close" }, events);
+            });
         }
 
         [Fact]
         public void DisConnectOnALiveLinkEndsIt()
         {
-            AsAGame(nameof(DisConnectOnALiveLinkEndsIt), () =>
+            AsAGame(nameof(DisConnectOnALiveLinkEndsIt), () => OnALink((sock, server) =>
             {
-                TcpListener listener = Listen();
-                clientSocket sock;
-                using (TcpClient server = Connect(listener, out sock))
-                {
-                    List<string> events = Record(sock);
-                    sock.CheckSockState();
-                    sock.DisConnect();
-                    Assert.False(sock.Connected);
-                    Thread.Sleep(100);
-                    sock.CheckSockState();
-                    sock.CheckSockState();
-                    Assert.Equal(new[] { "close" }, events);
-                    sock.SendMessage(Message("after"));
-                    Assert.Equal(0, server.GetStream().Read(new byte[16], 0, 16));
-                }
-                listener.Stop();
-            });
+                List<string> events = Record(sock);
+                sock.CheckSockState();
+                sock.DisConnect();
+                Assert.False(sock.Connected);
+                Thread.Sleep(100);
+                sock.CheckSockState();
+                sock.CheckSockState();
+                Assert.Equal(new[] { "close" }, events);
+                sock.SendMessage(Message("after"));
+                Assert.Equal(0, server.GetStream().Read(new byte[16], 0, 16));
+            }));
         }
 
         // Starts the heartbeat on a live link; returns the number of HeartEvent ticks so far.
@@ -268,47 +256,34 @@ using Xunit;
         [Fact]
         public void HeartbeatTimeoutDropsTheLink()
         {
-            AsAGame(nameof(HeartbeatTimeoutDropsTheLink), () =>
+            AsAGame(nameof(HeartbeatTimeoutDropsTheLink), () => OnALink((sock, server) =>
             {
-                TcpListener listener = Listen();
-                clientSocket sock;
-                using (TcpClient server = Connect(listener, out sock))
-                {
-                    List<string> logs = new List<string>();
-                    Func<int> ticks = StartHeart(sock, 200, 5000, 1, logs);
-                    WaitFor(() => !sock.Connected);
-                    Assert.False(sock.Connected);
-                    Assert.Contains(logs, log => log.StartsWith("begin close socket"));
-                    int seen = ticks();
-                    Assert.True(seen > 0);
-                    Thread.Sleep(100);
-                    Assert.Equal(seen, ticks());
-                }
-                listener.Stop();
-            });
+                List<string> logs = new List<string>();
+                Func<int> ticks = StartHeart(sock, 200, 5000, 1, logs);
+                WaitFor(() => !sock.Connected);
+                Assert.False(sock.Connected);
+                Assert.Contains(logs, log => log.StartsWith("begin close socket"));
+                int seen = ticks();
+                Assert.True(seen > 0);
+                Thread.Sleep(100);
+                Assert.Equal(seen, ticks());
+            }));
         }
 
         [Fact]
         public void PayLimitKeepsTheLinkUntilExitAPP()
         {
-            AsAGame(nameof(PayLimitKeepsTheLinkUntilExitAPP), () =>
+            AsAGame(nameof(PayLimitKeepsTheLinkUntilExitAPP), () => OnALink((sock, server) =>
             {
-                TcpListener listener = Listen();
-                clientSocket sock;
-                using (TcpClient server = Connect(listener, out sock))
-                {
-                    Func<int> ticks = StartHeart(sock, 100, 5000, 2, new List<string>());
-                    Thread.Sleep(400);
-                    Assert.True(sock.Connected);
-                    sock.ExitAPP();
-                    Thread.Sleep(100);
-                    int seen = ticks();
-                    Thread.Sleep(100);
-                    Assert.Equal(seen, ticks());
-                    sock.DisConnect();
-                }
-                listener.Stop();
-            });
+                Func<int> ticks = StartHeart(sock, 100, 5000, 2, new List<string>());
+                Thread.Sleep(400);
+                Assert.True(sock.Connected);
+                sock.ExitAPP();
+                Thread.Sleep(100);
+                int seen = ticks();
+                Thread.Sleep(100);
+                Assert.Equal(seen, ticks());
+            }));
         }
 
         [Fact]
