@@ -154,9 +154,8 @@ using System.Threading;
                 // Acts only if the connect has not completed and AsyncConnect has not already
                 // claimed it, so ConnectFinish fires once per attempt, reporting Connected as
                 // false.
-                if (client != null && client.Connected==false  && client.finishState ==0 )
+                if (client != null && client.Connected==false  && Interlocked.CompareExchange(ref client.finishState, 1, 0) ==0 )
                 {
-                    client.finishState = 1;
                     onConnected(client);
                     client.Close();
                 }
@@ -314,15 +313,22 @@ using System.Threading;
         {
             clientSocket client = (clientSocket)ias.AsyncState;
             // CheckTime already gave up on this connect once it set finishState to 1, so a late
-            // completion is only closed here instead of being reported a second time.
-            if (client.finishState == 1)
+            // completion is ended and closed here instead of being reported a second time.
+            // Ending an attempt that CheckTime's Close aborted throws, which is expected here.
+            // Claims the result before EndConnect so that a CheckTime still sleeping on the same
+            // attempt finds finishState set and does nothing.
+            if (Interlocked.Exchange(ref client.finishState, 1) == 1)
             {
+                try
+                {
+                    client.EndConnect(ias);
+                }
+                catch (Exception )
+                {
+                }
                 client.Close();
                 return;
             }
-            // Claims the result before EndConnect so that a CheckTime still sleeping on the same
-            // attempt finds finishState set and does nothing.
-            client.finishState = 1;
             try
             {
                 client.EndConnect(ias);
@@ -416,6 +422,11 @@ using System.Threading;
                     catch (System.Net.Sockets.SocketException SE)
                     {
                         onSocketError(this, SE.Message + "  SocketErrorCode=" + SE.SocketErrorCode + "   NativeErrorCode" + SE.NativeErrorCode + "  ErrorCode" + SE.ErrorCode);
+                    }
+                    // NetworkStream reports a failed read, such as a reset by the peer, as IOException.
+                    catch (System.IO.IOException IE)
+                    {
+                        onSocketError(this, IE.Message);
                     }
                 }
                 
