@@ -313,19 +313,11 @@ using System.Threading;
         {
             clientSocket client = (clientSocket)ias.AsyncState;
             // CheckTime already gave up on this connect once it set finishState to 1, so a late
-            // completion is ended and closed here instead of being reported a second time.
-            // Ending an attempt that CheckTime's Close aborted throws, which is expected here.
+            // completion is only closed here instead of being reported a second time.
             // Claims the result before EndConnect so that a CheckTime still sleeping on the same
             // attempt finds finishState set and does nothing.
             if (Interlocked.Exchange(ref client.finishState, 1) == 1)
             {
-                try
-                {
-                    client.EndConnect(ias);
-                }
-                catch (Exception )
-                {
-                }
                 client.Close();
                 return;
             }
