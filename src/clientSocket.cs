@@ -399,7 +399,7 @@ using System.Threading;
                         {
                             state.totalBytesRead += cntBytesRead;
                             DateArrivaCount++;
-                            int addresult=MessageBuff.Add2Queue(state.buffer, 0, cntBytesRead);
+                            MessageBuff.Add2Queue(state.buffer, 0, cntBytesRead);
                             // Queues the next read only after the bytes are in MessageBuff, so all
                             // data flows through one StateObject buffer.
                             stream.BeginRead(state.buffer, 0, StateObject.BUFFER_SIZE,
